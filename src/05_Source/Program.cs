@@ -13,7 +13,7 @@ namespace Ixvolin
         {
             try
             {
-                SetProcessDPIAware();
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetProcessDPIAware();
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 if (args.Length == 2 && args[0] == "--render-menu") { using (GameForm f = new GameForm()) using (Bitmap b = f.RenderPreview(false)) b.Save(args[1]); return; }
