@@ -52,12 +52,12 @@ return data;
 }
 public void Connect(){
 ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
-client=new TcpClient();client.NoDelay=true;
-var conn=client.ConnectAsync("test.mosquitto.org",8886);
+client=new TcpClient();client.NoDelay=true;string broker=Environment.GetEnvironmentVariable("KK_BROKER")??"test.mosquitto.org";
+var conn=client.ConnectAsync(broker,8886);
 if(!conn.Wait(7000))throw new IOException("A közvetítő nem válaszol.");
 conn.GetAwaiter().GetResult();client.ReceiveTimeout=10000;client.SendTimeout=5000;
 var tls=new SslStream(client.GetStream(),false);stream=tls;
-tls.AuthenticateAsClient("test.mosquitto.org",null,SslProtocols.Tls12,true);
+tls.AuthenticateAsClient(broker,null,SslProtocols.Tls12,true);
 var body=UTF("MQTT").Concat(new byte[]{4,2,0,20}).Concat(UTF("kk-"+Guid.NewGuid().ToString("N").Substring(0,18))).ToArray();
 SendRaw(16,body);int kind;var ack=ReadPacket(out kind);
 if(kind!=32||ack.Length<2||ack[1]!=0)throw new IOException("A közvetítő elutasította a kapcsolatot.");

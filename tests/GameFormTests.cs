@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 namespace Ixvolin.Tests {
 // Drives GameForm as a player does: it draws the screen, then clicks the drawn buttons and presses keys.
 public class TestForm:GameForm{
