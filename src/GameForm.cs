@@ -37,7 +37,7 @@ namespace Ixvolin {
    foreach(Player p in display.Players){PointF q=Smooth(p.Id+"f"+p.Floor,p.X,p.Y,dt);p.X=q.X;p.Y=q.Y;if(p.Id==Session.Id)p.LightAngle=Session.LightAngle;}
    foreach(Cargo c in display.Items){PointF q=Smooth("cargo"+c.Id+"f"+c.Floor,c.X,c.Y,dt);c.X=q.X;c.Y=q.Y;}
    PointF b=Smooth("beast"+display.Beast.Floor,display.Beast.X,display.Beast.Y,dt);display.Beast.X=b.X;display.Beast.Y=b.Y;}
-  void LayoutInputs(){scale=Math.Min(ClientSize.Width/1600f,ClientSize.Height/1040f);ox=(ClientSize.Width-1600f*scale)/2;oy=(ClientSize.Height-1040f*scale)/2;bool name=Screen=="menu"||Screen=="join";nameBox.Visible=name;codeBox.Visible=Screen=="join";SetBox(nameBox,1110,350,345,45);SetBox(codeBox,1110,465,345,47);}
+  void LayoutInputs(){scale=Math.Min(ClientSize.Width/1600f,ClientSize.Height/1040f);ox=(ClientSize.Width-1600f*scale)/2;oy=(ClientSize.Height-1040f*scale)/2;bool name=Screen=="menu"||Screen=="join";nameBox.Visible=name;codeBox.Visible=Screen=="join";if(!name&&(nameBox.Focused||codeBox.Focused)){ActiveControl=null;Focus();}SetBox(nameBox,1110,350,345,45);SetBox(codeBox,1110,465,345,47);}
   void SetBox(TextBox b,float x,float y,float w,float h){b.Bounds=new Rectangle((int)(ox+x*scale),(int)(oy+y*scale),(int)(w*scale),(int)(h*scale));float size=Math.Max(14,26*scale);if(Math.Abs(b.Font.Size-size)>.5){var old=b.Font;b.Font=new Font("Segoe UI",size,FontStyle.Bold,GraphicsUnit.Pixel);old.Dispose();}}
   public Bitmap RenderPreview(bool game){if(game)Screen="preview";Bitmap b=new Bitmap(1600,1040);using(Graphics g=Graphics.FromImage(b))Render(g,1600,1040);return b;}
   protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);Render(e.Graphics,ClientSize.Width,ClientSize.Height);}

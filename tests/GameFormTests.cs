@@ -33,6 +33,10 @@ public class GameFormTests{
   Assert.Contains(f.Hits(),h=>h.Label=="Create Lobby  +");f.Press("Single Player");
   Assert.True(f.Session.SinglePlayer);Assert.Equal("playing",f.Session.World.Phase);Assert.Equal(1,f.Session.World.Round);Assert.Equal("Menü / Esc",f.Hits().Single().Label);}}
  [Fact]
+ public void HiddenNicknameBoxLetsGoOfTheKeys(){using(var f=new TestForm()){
+  f.Show();var name=f.Controls.OfType<TextBox>().Single(b=>b.MaxLength==16);name.Focus();Assert.True(name.Focused);
+  f.Press("Single Player");Assert.False(name.Focused);}}
+ [Fact]
  public void ScreensAndKeys(){using(var f=new TestForm()){
   f.Press("Irányítás  ?");Assert.Equal("Értem. Halkan pakolunk!",f.Hits().Single().Label);f.Press("Értem. Halkan pakolunk!");
   f.Key(Keys.Tab);f.Key(Keys.Return);Assert.True(f.Session.SinglePlayer);
