@@ -8,6 +8,8 @@ using Xunit;
 namespace Ixvolin.Tests {
 // Needs the broker that KK_BROKER names: stubs/broker, as the README's test command starts it.
 public class OnlineTests{
+ // Each Wire keeps two pool threads in its loops, and Mono adds pool threads slowly: give the sessions of a test room up front.
+ static OnlineTests(){ThreadPool.SetMinThreads(16,16);}
  static void Until(Func<bool> done,params RoomSession[] all){var w=Stopwatch.StartNew();while(!done()){Assert.True(w.Elapsed.TotalSeconds<25,"no answer in time");foreach(var s in all)s.Tick(.05f);Thread.Sleep(50);}}
  static Player Of(RoomSession view,RoomSession who){return view.World.Players.First(p=>p.Id==who.Id);}
  [Fact]
@@ -32,7 +34,7 @@ public class OnlineTests{
  [Fact]
  public void LobbyRefusesLateJoinersAndClosesWithItsHost(){
   var host=new RoomSession("Gazda",true,"");Until(()=>host.Joined,host);
-  var early=new RoomSession("Korai",false,host.Code);Until(()=>host.World.Players.Count==2,host,early);
+  var early=new RoomSession("Korai",false,host.Code);Until(()=>early.Joined&&host.World.Players.Count==2,host,early);
   early.Dispose();Until(()=>host.World.Players.Count==1,host);
   var guest=new RoomSession("Vendég",false,host.Code);Until(()=>guest.Joined,host,guest);Assert.True(host.Start());
   var late=new RoomSession("Késő",false,host.Code);Until(()=>late.Error!="",host,guest,late);
