@@ -28,7 +28,7 @@ namespace Ixvolin {
 				case 5: Round(g,Color.FromArgb(127,151,155),-50,-30,100,77,8);Round(g,Color.FromArgb(193,214,199),-40,-38,80,73,8);Ellipse(g,Color.FromArgb(151,178,172),-25,-62,50,53);Ellipse(g,Color.FromArgb(214,232,211),-22,-66,44,48);Line(g,Ink,4,-12,-44,-5,-43);Line(g,Ink,4,6,-43,13,-44);Line(g,Ink,3,-8,-31,9,-31);break;
 			}
 			if(hands>0)using(Pen p=new Pen(hands>=c.Need?Teal:Yellow,3){DashStyle=DashStyle.Dash})g.DrawRectangle(p,-w/2-6,-h/2-14,w+12,h+16);g.Restore(s);
-			if(labels&&c.Need>1){Round(g,Ink,c.X-27,c.Y+c.H/2+8,54,25,8);Center(g,hands+" / 2",c.X,c.Y+c.H/2+9,16,hands>=2?Teal:Yellow,true);}
+			if(labels&&c.Need>1){Round(g,Ink,c.X-27,c.Y+c.H/2+8,54,25,8);Center(g,hands+" / "+c.Need,c.X,c.Y+c.H/2+9,16,hands>=c.Need?Teal:Yellow,true);}
 			if(labels&&c.Health<100){Rect(g,Ink,c.X-25,c.Y-c.H/2-28,50,5);Rect(g,c.Health>50?Teal:Colors[4],c.X-25,c.Y-c.H/2-28,c.Health/2,5);} 
 		}
 		public static void Person(Graphics g,Player p,bool local,float time,bool label){

@@ -32,8 +32,8 @@ volatile bool stopped;
 public volatile bool Connected;
 public event Action<Packet> Message;public event Action Lost;
 public Wire(string code){
-using(var k=new Rfc2898DeriveBytes(code,Encoding.UTF8.GetBytes("IxvolinK2026-09-private-room-v22"),12000)){key=k.GetBytes(32);mac=k.GetBytes(32);}
-using(var s=SHA256.Create())topic="ixvolin-koltoztetok/v22/"+BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes("kk:"+code))).Replace("-","").Substring(0,32)+"/";
+using(var k=new Rfc2898DeriveBytes(code,Encoding.UTF8.GetBytes("IxvolinK2026-09-private-room-v22"),12000)){key=k.GetBytes(32);mac=k.GetBytes(32);
+topic="ixvolin-koltoztetok/v22/"+BitConverter.ToString(k.GetBytes(16)).Replace("-","")+"/";}
 }
 static byte[] UTF(string s){var b=Encoding.UTF8.GetBytes(s);return (new byte[]{(byte)(b.Length>>8),(byte)b.Length}.Concat(b)).ToArray();}
 void SendRaw(byte type,byte[] body){

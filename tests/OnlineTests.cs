@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -44,5 +47,9 @@ public class OnlineTests{
  public void DecodeRefusesTamperedAndForeignPackets(){
   var wire=new Wire("ABCDE");var data=wire.Encode(new Packet{Type="input",Buttons=9});Assert.Equal(9,wire.Decode(data).Buttons);
   var bad=(byte[])data.Clone();bad[20]^=1;Assert.Null(wire.Decode(bad));Assert.Null(new Wire("ABCDF").Decode(data));}
+ [Fact]
+ public void RoomTopicIsNotAFastHashOfTheCode(){
+  var topic=(string)typeof(Wire).GetField("topic",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(new Wire("ABCDE"));
+  using(var s=SHA256.Create())Assert.DoesNotContain(BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes("kk:ABCDE"))).Replace("-","").Substring(0,32),topic);}
 }
 }
