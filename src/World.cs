@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Ixvolin
 {
@@ -177,9 +175,9 @@ namespace Ixvolin
                 }
                 p.Hidden = false; p.HideId = -1; p.Stun = 0.15f; return true;
             }
-            Cargo kanape = this.Items.Where(c => c.Kind == 1 && !c.Delivered && !c.Broken && c.Floor == p.Floor).FirstOrDefault(c => World.Dist(p.X, p.Y, c.X, c.Y) < 88);
-            if (kanape == null) { this.Pop(p.X, p.Y, "Nincs itt kanapé.", p.Color, p.Floor); return false; }
-            p.Held = -1; p.Hidden = true; p.HideId = kanape.Id; p.X = kanape.X; p.Y = kanape.Y + 8; p.OpeningDoor = -1;
+            Cargo sofa = this.Items.Where(c => c.Kind == 1 && !c.Delivered && !c.Broken && c.Floor == p.Floor).FirstOrDefault(c => World.Dist(p.X, p.Y, c.X, c.Y) < 88);
+            if (sofa == null) { this.Pop(p.X, p.Y, "Nincs itt kanapé.", p.Color, p.Floor); return false; }
+            p.Held = -1; p.Hidden = true; p.HideId = sofa.Id; p.X = sofa.X; p.Y = sofa.Y + 8; p.OpeningDoor = -1;
             this.CancelChase(p); return true;
         }
 
@@ -406,12 +404,12 @@ namespace Ixvolin
                 this.Rescue(p, dt);
                 if (p.Carried || p.Prisoner) continue;
                 if (p.Hidden && p.Floor < 100) { var cargo = this.Items.FirstOrDefault(c => c.Id == p.HideId); if (cargo != null && !cargo.Delivered) { p.X = cargo.X; p.Y = cargo.Y + 8; p.Floor = cargo.Floor; } else { p.Hidden = false; p.HideId = -1; } continue; }
-                float forward = ((p.Buttons & 8) == 0 ? 0 : 1) - ((p.Buttons & 4) == 0 ? 0 : 1), side = ((p.Buttons & 2) == 0 ? 0 : 1) - ((p.Buttons & 1) == 0 ? 0 : 1), h = (float)Math.Sqrt(forward * forward + side * side);
-                if (h > 0) { forward /= h; side /= h; p.Angle = (float)Math.Atan2(side, forward); }
+                float moveX = ((p.Buttons & 8) == 0 ? 0 : 1) - ((p.Buttons & 4) == 0 ? 0 : 1), moveY = ((p.Buttons & 2) == 0 ? 0 : 1) - ((p.Buttons & 1) == 0 ? 0 : 1), h = (float)Math.Sqrt(moveX * moveX + moveY * moveY);
+                if (h > 0) { moveX /= h; moveY /= h; p.Angle = (float)Math.Atan2(moveY, moveX); }
                 float s = p.Held < 0 ? World.PlayerSpeed : this.Solo ? 108 : 122; if (p.Dash > 0) s *= 1.85f; if (p.Stun > 0) s *= 0.18f; if (p.OpeningDoor != -1) s *= 0.2f; if (p.Hidden) s = 105f;
-                float k = 1 - (float)Math.Exp(-15 * dt); p.VX += (forward * s - p.VX) * k; p.VY += (side * s - p.VY) * k; float z = p.X + p.VX * dt, w = p.Y + p.VY * dt;
-                if (!this.Blocked(z, p.Y, 15, p.Floor, false, false)) p.X = z; else p.VX = 0;
-                if (!this.Blocked(p.X, w, 15, p.Floor, false, false)) p.Y = w; else p.VY = 0;
+                float k = 1 - (float)Math.Exp(-15 * dt); p.VX += (moveX * s - p.VX) * k; p.VY += (moveY * s - p.VY) * k; float nx = p.X + p.VX * dt, ny = p.Y + p.VY * dt;
+                if (!this.Blocked(nx, p.Y, 15, p.Floor, false, false)) p.X = nx; else p.VX = 0;
+                if (!this.Blocked(p.X, ny, 15, p.Floor, false, false)) p.Y = ny; else p.VY = 0;
                 if (!p.Hidden) this.CheckStairs(p);
             }
             this.StepCargo(dt); this.StepMonster(dt);
@@ -440,8 +438,8 @@ namespace Ixvolin
                 if (crash && carriers.Count > 0) this.Impact(c);
                 foreach (var p in carriers)
                 {
-                    float d = World.Dist(p.X, p.Y, c.X, c.Y), need = c.Need == 2 ? c.W / 2 + 25 : Math.Max(c.W, c.H) / 2 + 27;
-                    if (d > need) { float nx = c.X + (p.X - c.X) / d * need, ny = c.Y + (p.Y - c.Y) / d * need; if (!this.Blocked(nx, ny, 15, p.Floor, false, false)) { p.X = nx; p.Y = ny; } else if (d > need + 75) p.Held = -1; }
+                    float d = World.Dist(p.X, p.Y, c.X, c.Y), reach = c.Need == 2 ? c.W / 2 + 25 : Math.Max(c.W, c.H) / 2 + 27;
+                    if (d > reach) { float nx = c.X + (p.X - c.X) / d * reach, ny = c.Y + (p.Y - c.Y) / d * reach; if (!this.Blocked(nx, ny, 15, p.Floor, false, false)) { p.X = nx; p.Y = ny; } else if (d > reach + 75) p.Held = -1; }
                 }
                 if (!c.Broken && carriers.Count == 0 && c.Floor == 0 && World.InTruck(c.X, c.Y)) { c.Delivered = true; this.Money += (int)(c.Value * c.Health / 100); this.TotalDelivered++; this.JobDelivered = this.TotalDelivered; foreach (var p in this.Players.Where(a => a.Floor == 0 && World.Dist(a.X, a.Y, c.X, c.Y) < 170)) p.Delivered++; this.Pop(c.X, c.Y, "+" + (int)(c.Value * c.Health / 100) + " Ft", 5, 0); }
             }
@@ -454,12 +452,12 @@ namespace Ixvolin
             if (up > 44 && down > 44) p.StairLatch = false;
             if (p.StairLatch || p.StairCooldown > 0) return;
             int target = p.Floor; if (up < 24 && p.Floor < 2) target++; else if (down < 24 && p.Floor > -1) target--; else return;
-            var heavy = this.Items.FirstOrDefault(c => c.Id == p.Held);
-            var carriers = heavy == null ? new[] { p } : this.Players.Where(a => a.Held == heavy.Id).ToArray();
-            if (heavy != null && (carriers.Length < heavy.Need || carriers.Any(a => a.Floor != p.Floor || World.Dist(a.X, a.Y, p.X, p.Y) > 140))) { this.Pop(p.X, p.Y, "A társad is jöjjön a lépcsőhöz!", p.Color, p.Floor); p.StairCooldown = 1; return; }
+            var held = this.Items.FirstOrDefault(c => c.Id == p.Held);
+            var carriers = held == null ? new[] { p } : this.Players.Where(a => a.Held == held.Id).ToArray();
+            if (held != null && (carriers.Length < held.Need || carriers.Any(a => a.Floor != p.Floor || World.Dist(a.X, a.Y, p.X, p.Y) > 140))) { this.Pop(p.X, p.Y, "A társad is jöjjön a lépcsőhöz!", p.Color, p.Floor); p.StairCooldown = 1; return; }
             bool fell = carriers.Any(a => a.Dash > 0) && p.Floor > -1; if (fell) target = p.Floor - 1;
             int slot = 0; foreach (var carrier in carriers) { carrier.Floor = target; carrier.X = 835 + slot * 66; carrier.Y = 389; carrier.StairLatch = true; carrier.StairCooldown = 1.3f; carrier.VX = carrier.VY = 0; if (fell) { carrier.Stun = 2.5f; carrier.Falls++; } slot++; }
-            if (heavy != null) { heavy.Floor = target; heavy.X = carriers.Average(a => a.X) + 10; heavy.Y = 389; heavy.Angle = 0; if (fell) this.Impact(heavy); }
+            if (held != null) { held.Floor = target; held.X = carriers.Average(a => a.X) + 10; held.Y = 389; held.Angle = 0; if (fell) this.Impact(held); }
             if (fell) { this.MakeNoise(855, 389, target, false); this.Pop(850, 389, "LEESTÉL A LÉPCSŐN!", 4, target); }
         }
 
