@@ -3,23 +3,18 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 using System.Net;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using Microsoft.Win32;
 using System.Web.Script.Serialization;
 using System.IO.Compression;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Media;
 namespace Ixvolin {
-public class Packet{public string Type;public string From;public string Host;public string Name;public string Token;public string To;public string Error;public int Buttons;public int Grip=0;public int Boost=0;public int Glue=0;public int Fast=0;public int Flash=0;public int Sequence;public World State;public float LightAngle=(float)(-1.57079637);}
+public class Packet{public string Type;public string From;public string Host;public string Name;public string Token;public string To;public string Error;public int Buttons;public int Grip=0;public int Boost=0;public int Glue=0;public int Fast=0;public int Flash=0;public int Sequence;public World State;public float LightAngle=(float)(-Math.PI/2);}
 
 public sealed class Wire:IDisposable{
 readonly object gate=new object();
@@ -35,7 +30,7 @@ public Wire(string code){
 using(var k=new Rfc2898DeriveBytes(code,Encoding.UTF8.GetBytes("IxvolinK2026-09-private-room-v22"),12000)){key=k.GetBytes(32);mac=k.GetBytes(32);
 topic="ixvolin-koltoztetok/v22/"+BitConverter.ToString(k.GetBytes(16)).Replace("-","")+"/";}
 }
-static byte[] UTF(string s){var b=Encoding.UTF8.GetBytes(s);return (new byte[]{(byte)(b.Length>>8),(byte)b.Length}.Concat(b)).ToArray();}
+static byte[] UTF(string s){var b=Encoding.UTF8.GetBytes(s);return new byte[]{(byte)(b.Length>>8),(byte)b.Length}.Concat(b).ToArray();}
 void SendRaw(byte type,byte[] body){
 lock(gate){
 var head=new List<byte>{type};int n=body.Length;
@@ -61,12 +56,11 @@ tls.AuthenticateAsClient(broker,null,SslProtocols.Tls12,true);
 var body=UTF("MQTT").Concat(new byte[]{4,2,0,20}).Concat(UTF("kk-"+Guid.NewGuid().ToString("N").Substring(0,18))).ToArray();
 SendRaw(16,body);int kind;var ack=ReadPacket(out kind);
 if(kind!=32||ack.Length<2||ack[1]!=0)throw new IOException("A közvetítő elutasította a kapcsolatot.");
-int subKind=0x80|2;
 var subBody=UTF(topic+"+").Concat(new byte[]{0}).ToArray();
-SendRaw((byte)subKind,new byte[]{(byte)(1>>8),(byte)1}.Concat(subBody).ToArray());
+SendRaw(0x82,new byte[]{0,1}.Concat(subBody).ToArray());
 ack=ReadPacket(out kind);if(kind!=(9<<4)||ack.Length<3||ack[2]==128)throw new IOException("Nem sikerült megnyitni a szobát.");
 client.ReceiveTimeout=30000;Connected=true;
-Task.Run(new Action(ReadLoop));Task.Run(new Action(WriteLoop));
+Task.Run(ReadLoop);Task.Run(WriteLoop);
 }
 public byte[] Encode(Packet packet){
 var json=new JavaScriptSerializer().Serialize(packet);byte[] raw;
@@ -89,22 +83,22 @@ return serializer.Deserialize<Packet>(Encoding.UTF8.GetString(outp.ToArray()));}
 public void Send(Packet packet){
 if(!Connected||stopped)return;
 while(outbound.Count>24){byte[] dropped;outbound.TryDequeue(out dropped);}
-outbound.Enqueue((UTF(topic+(packet.Type=="state"?"state":"event"))).Concat(Encode(packet)).ToArray());
+outbound.Enqueue(UTF(topic+(packet.Type=="state"?"state":"event")).Concat(Encode(packet)).ToArray());
 wake.Set();
 }
 void WriteLoop(){
 try{
 var last=DateTime.UtcNow;
 while(!stopped){
-byte[] p;while(outbound.TryDequeue(out p))SendRaw((byte)(3<<4),p);
-if ((DateTime.UtcNow-last).TotalSeconds>8){SendRaw((byte)(12<<4),new byte[0]);last=DateTime.UtcNow;}
+byte[] p;while(outbound.TryDequeue(out p))SendRaw(3<<4,p);
+if ((DateTime.UtcNow-last).TotalSeconds>8){SendRaw(12<<4,new byte[0]);last=DateTime.UtcNow;}
 wake.WaitOne(60);
 }
 }catch{Fail();}
 }
 void ReadLoop(){
 try{while(!stopped){int kind;var p=ReadPacket(out kind);
-if((kind>>4)==(3)&&p.Length>=2){
+if((kind>>4)==3&&p.Length>=2){
 int topicLen=(p[0]<<8)+p[1];int at=2+topicLen;int qos=(kind>>1)&3;if(qos>0)at+=2;
 if(at<p.Length)try{var packet=Decode(p.Skip(at).ToArray());if(packet!=null&&Message!=null)Message(packet);}catch{}
 }
