@@ -3,7 +3,7 @@ using System;
 namespace Ixvolin {
 public class Player {
   public string Id, Name; public int Color, Floor, Delivered, Damage, Dashes, Rescues, Falls; public float X,Y,VX,VY,Angle,Dash,DashCooldown,Stun,Grace,StairCooldown,RescueProgress,NoiseClock,DoorProgress,GlueCooldown;
-  public int Held=-1; public float LightAngle=-1.5707964f; public bool Hidden,Prisoner,Carried,Connected=true,Flashlight=true,StairLatch;
+  public int Held=-1; public float LightAngle=(float)(-Math.PI/2); public bool Hidden,Prisoner,Carried,Connected=true,Flashlight=true,StairLatch;
   public int HideId=-1, OpeningDoor=-1; public string RescueId=""; public float ReturnX, ReturnY; public int ReturnFloor;
   public int Buttons;
   public int GrabCount, BoostCount, GlueCount, FastCount, FlashCount;

@@ -44,7 +44,7 @@ namespace Ixvolin
             Art.Rect(g, Color.FromArgb(28, 24, 32), 110, 105, 980, 585);
             Color concrete = floor == -1 ? Color.FromArgb(80, 85, 89) : floor == 1 ? Color.FromArgb(114, 99, 101) : Color.FromArgb(122, 105, 86);
             Art.Rect(g, concrete, 111, 106, 978, 583);
-            for (int x = 110; x < 690; x += 36) { Art.Line(g, Color.FromArgb(40, 10, 12, 19), 1, 111, x, 1089, x); for (int y = 122 + (x % 72 == 38 ? 80 : 0); y < 1089; y += 130) Art.Line(g, Color.FromArgb(35, 10, 12, 19), 1, y, x, y, x + 36); }
+            for (int y = 110; y < 690; y += 36) { Art.Line(g, Color.FromArgb(40, 10, 12, 19), 1, 111, y, 1089, y); for (int x = 122 + (y % 72 == 38 ? 80 : 0); x < 1089; x += 130) Art.Line(g, Color.FromArgb(35, 10, 12, 19), 1, x, y, x, y + 36); }
             Art.Rect(g, Color.FromArgb(77, 79, 94), 112, 335, 976, 123);
             if (floor == 0)
             {
