@@ -13,7 +13,7 @@ namespace Ixvolin {
   readonly List<HitButton> hits=new List<HitButton>();
   readonly HashSet<Keys> pressed=new HashSet<Keys>();
   readonly TextBox nameBox=new TextBox(); readonly TextBox codeBox=new TextBox();
-  readonly System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer();
+  readonly Timer timer=new Timer();
   readonly Stopwatch watch=Stopwatch.StartNew();World demo=new World(),display;
   readonly Dictionary<string,PointF> smooth=new Dictionary<string,PointF>();int displayRound=-1;
   float time,scale=1,ox,oy;PointF mouse;bool leaving,help,full;int focusButton=-1;int lastMoney;

@@ -18,6 +18,6 @@ public class Door { public int Id,Floor; public float X,Y,W,H,Progress; public b
 public class Closet { public int Id,Floor,Facing=1; public float X,Y; }
 public class Hazard { public float X,Y,R; public int Kind; }
 public class Spark { public float X,Y,Life; public int Floor,Color; public string Text; }
-public class Monster { public float X=860, Y=200, Angle=2.7f, Speed=90, Rage; public int Floor=1, TargetFloor=1; public string State="patrol", TargetId="", VictimId=""; public float SearchTime,TargetX,TargetY,PathClock,StairCooldown; public int PatrolIndex; public Monster Copy() { return (Monster)MemberwiseClone(); } }
+public class Monster { public float X=860, Y=200, Angle=2.7f, Speed=World.PatrolSpeed, Rage; public int Floor=1, TargetFloor=1; public string State="patrol", TargetId="", VictimId=""; public float SearchTime,TargetX,TargetY,PathClock,StairCooldown; public int PatrolIndex; public Monster Copy() { return (Monster)MemberwiseClone(); } }
 public class NavPoint { public float X,Y; public NavPoint(float x,float y){X=x;Y=y;} }
 }
